@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using CalneRio;
 
 /// <summary>
 /// Controls are found by name, so a control missing from the window leaves its field null and fails

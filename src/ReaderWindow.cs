@@ -22,6 +22,7 @@ using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.IO;
+using CalneRio;
 
 internal sealed class ReaderWindow
 {
