@@ -265,10 +265,10 @@ internal sealed class ReaderWindow
 
     static bool SessionFileError(Exception error)
     {
-        // Used as an exception filter so only file, crypto, argument and state errors from session
-        // handling are caught. Anything else still propagates.
+        // Used as an exception filter so only file, invalid-session, crypto, argument and state
+        // errors from session handling are caught. Anything else still propagates.
         return error is IOException || error is UnauthorizedAccessException ||
-            error is System.Security.SecurityException ||
+            error is InvalidDataException || error is System.Security.SecurityException ||
             error is System.Security.Cryptography.CryptographicException ||
             error is ArgumentException || error is InvalidOperationException;
     }
@@ -358,6 +358,7 @@ internal sealed class ReaderWindow
         // happens during sign-out.
         autoReconnect = false;
         CloseSerial();
+        SetStatus("بانتظار الاتصال");
         scannerKey.Clear();
         SetActivationState("جارٍ إنهاء الجلسة لدى BELVONEX…");
         string message = "تعذّر إنهاء الجلسة لدى BELVONEX. تحقق من الاتصال واضغط «تسجيل الخروج» مرة أخرى.";
