@@ -574,10 +574,10 @@ internal sealed class ReaderWindow
     {
         // The passport format is tried first, then generic ID fields; only text matching neither
         // is treated as a plain barcode.
-        List<IdentityFields.Field> idCard = IdentityFields.ReadSyrianPassport(value);
-        if (idCard != null)
+        List<IdentityFields.Field> passport = IdentityFields.ReadSyrianPassport(value);
+        if (passport != null)
         {
-            ShowDocument(idCard, "بيانات جواز السفر", fromSerial);
+            ShowDocument(passport, "بيانات جواز السفر", fromSerial);
             return;
         }
         List<IdentityFields.Field> fieldsToShow = IdentityFields.Read(value);
@@ -599,7 +599,7 @@ internal sealed class ReaderWindow
         // this one.
         if (fromSerial)
         {
-                    SendToActiveWindow(null, false, value);
+            SendToActiveWindow(null, false, value);
         }
     }
 
