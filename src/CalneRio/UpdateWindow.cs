@@ -187,7 +187,7 @@ namespace CalneRio
             }
         }
 
-        private async void Close(object sender, System.ComponentModel.CancelEventArgs e)
+        private async void Close(object sender, CancelEventArgs e)
         {
             // Runs the shutdown notice only on the first close attempt. The second call to
             // window.Close below arrives with closing already true and goes through.
